@@ -108,7 +108,7 @@ namespace Game
 					return;
 				}
 				string msg = Encoding.UTF8.GetString(buf.Array, 0, r.Count);
-				Log.Debug("WEBSOCKET","msg: "+msg);
+				Log.DebugTag("WEBSOCKET","msg: "+msg);
 				// The handshake text is "<op>:<value>". Op 0 carries a login token and op 1
 				// carries an existing session id to reconnect to. A value that itself contains ':'
 				// splits into more than two parts and is refused.
@@ -127,10 +127,10 @@ namespace Game
 						string token = args[1];
 						Log.Debug("auth token={0}", token);
 						List<PlayerKeyFromDB> players = await DatabaseMysql.QueryObjectsAsync<PlayerKeyFromDB>("SELECT sid,pid FROM t_login_session WHERE token=@p0;", token);
-						// A token that is not found returns here without closing the socket.
 						if(players.Count == 0)
 						{
 							Log.Error("token[{0}] not exist.", token);
+							socket.CloseAsync(WebSocketCloseStatus.InvalidMessageType, "", System.Threading.CancellationToken.None);
 							return;
 						}
 						PlayerKeyFromDB pk = players[0];
@@ -235,9 +235,8 @@ namespace Game
 			Log.Info("start ReloadAppSetting");
 			Configuration<AppSetting>.Load("AgentService.cfg");
 			AppSetting cfg = Configuration<AppSetting>.AppSettings;
-			// Only the disconnect timeout is re-applied on reload. NotifyTimeout keeps its current
-			// value.
 			_disconnectTimout = cfg.disconnectTimout;
+			ClientOverHttp.NotifyTimeout = cfg.notifyTimeout;
 			Log.Info("finish ReloadAppSetting");
 		}
 		

@@ -1,0 +1,15 @@
+CREATE TABLE IF NOT EXISTS t_login_session (
+	token VARCHAR(64) PRIMARY KEY,
+	sid INT NOT NULL,
+	pid INT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS t_client_upload (
+	id INT AUTO_INCREMENT PRIMARY KEY,
+	sid INT,
+	pid INT,
+	ip VARCHAR(64),
+	ua TEXT,
+	type VARCHAR(64),
+	content TEXT,
+	time DATETIME
+);
