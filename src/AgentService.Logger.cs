@@ -41,7 +41,11 @@ namespace Game
 		private void OnClientSessions(WebServiceContext ctx)
 		{
 			ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
-			ctx.SendResponse(string.Concat(this._clients.Values.Select(c => string.Format("{0}\t{1}\t{2}\n", new PlayerKey(c.PlayerKey).sid, new PlayerKey(c.PlayerKey).pid, c.IP))));
+			ctx.SendResponse(string.Concat(this._clients.Values.Select(c =>
+			{
+				PlayerKey pk = new PlayerKey(c.PlayerKey);
+				return string.Format("{0}\t{1}\t{2}\n", pk.sid, pk.pid, c.IP);
+			})));
 		}
 
 		public class ClientUpload
