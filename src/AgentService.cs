@@ -242,6 +242,7 @@ namespace Game
 		
 		
 		bool printProfile = false;
+		int profileRound = 0;
 		private async void BeginProfilePrint()
 		{
 			//阻止同时2个进入
@@ -250,6 +251,7 @@ namespace Game
 			// The flag is both the re-entry guard and the stop signal. Clearing it ends the loop
 			// after the current 60-second wait.
 			printProfile = true;
+			int round = ++profileRound;
 			try
 			{
 				while(printProfile)
@@ -266,6 +268,8 @@ namespace Game
 					// Each report covers one 60-second window between Begin and End of the
 					// monitors.
 					await this.Context.Delay(60000);
+					if(round != profileRound)
+						return;
 					//end
 					Log.Logger log = Log.BeginLog(LogLevel.INFO, "性能数据分析: \n");
 					log.Append("\t当前在线人数: {0}\n", this._clients.Count);
@@ -289,7 +293,8 @@ namespace Game
 			{
 				// The finally resets the flag even if the loop throws, so PrintProfile can start
 				// the loop again.
-				printProfile = false;
+				if(round == profileRound)
+					printProfile = false;
 			}
 		}
 		
@@ -409,12 +414,12 @@ namespace Game
 			ServiceContext context = new ServiceContext();
 			AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs e) {
 				Exception ex = (Exception)e.ExceptionObject;
-				// Logs each inner exception down the chain. The innermost one is then reported as
-				// fatal before the process exits.
+				// Logs each exception down the chain. The innermost one is then reported as fatal
+				// before the process exits.
 				while(ex.InnerException != null)
 				{
-					ex = ex.InnerException;
 					Log.Error("Error message: {0}\n\tCall Stack:{1}", ex.Message, ex.StackTrace);
+					ex = ex.InnerException;
 				}
 				Log.Fatal("UnhandledException. Error message: {0}\n\tCall Stack:{1}\n\n", ex.Message, ex.StackTrace);
 				context.Exit();
