@@ -85,8 +85,7 @@ namespace Game
 			WebSocket socket = null;
 			try
 			{
-				var temp = await ctx.AcceptWebSocketAsync(null, new TimeSpan(0, 1, 0));
-				HttpListenerWebSocketContext sockCtx = temp;
+				HttpListenerWebSocketContext sockCtx = await ctx.AcceptWebSocketAsync(null, new TimeSpan(0, 1, 0));
 				string ip = ctx.Request.RemoteEndPoint.Address.ToString();
 				Log.InfoTag("WEBSOCKET", "Accept new connection, ip={0}, origion:{1}", ip, sockCtx.Origin);
 				
