@@ -218,9 +218,7 @@ namespace Game
 			// "+" is an HttpListener wildcard host that Uri cannot parse. It is swapped for
 			// localhost only to extract the path, and the original host is still passed to
 			// LaunchHttp.
-			string host2 = host.Replace("+", "localhost");
-			Uri uri = new Uri(host2);
-			string path = uri.LocalPath;
+			string path = new Uri(host.Replace("+", "localhost")).LocalPath;
 			Log.Info("path:{0}", path);
 			
 			// The logger routes sit under the service path. For example, path "/agent/" gives
